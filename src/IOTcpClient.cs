@@ -11,7 +11,7 @@ namespace UniversalNetFrame451.IO
     /// TCP client endpoint. One connection per instance, read by a long-running task that pushes
     /// data and connect events up the chain.
     /// </summary>
-    internal class IOTcpClient : BaseFilter, ITcpClient
+    public class IOTcpClient : BaseFilter, ITcpClient
     {
         private bool _bInitialize;
         private volatile bool _bOpen;

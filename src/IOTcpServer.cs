@@ -9,7 +9,7 @@ namespace UniversalNetFrame451.IO
 {
     // 功能如下
     // 1.能和多个TCP客户端通信
-    internal class IOTcpServer : BaseFilter, ITcpServer
+    public class IOTcpServer : BaseFilter, ITcpServer
     {
         private volatile bool _bInitialize;
         private volatile bool _bOpen;

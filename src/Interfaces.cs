@@ -40,6 +40,13 @@ namespace UniversalNetFrame451.IO
         bool Send(Data data);
     }
 
+    /// <summary>
+    /// A stage of a chain: it sends forward, receives backward and passes connect events backward.
+    /// </summary>
+    public interface IFilter : ISender, IReceiver, IConnect
+    {
+    }
+
     public interface ITcpClient : IFilter, ISender, IReceiver, IConnect, IDisposable
     {
         bool Initiallize(string name);
