@@ -93,8 +93,8 @@ namespace UniversalNetFrame451.IO
                             return false;
                         }
                         TcpConnection connection = null;
-                        // StartNew with an async lambda returns a Task<Task>. _readTask therefore
-                        // completes at the first await, not when the read loop ends.
+                        // StartNew with an async lambda returns a Task<Task>; Unwrap makes _readTask
+                        // complete when the read loop ends.
                         _readTask = Task.Factory.StartNew(async () =>
                         {
                             try
@@ -200,7 +200,7 @@ namespace UniversalNetFrame451.IO
                             {
 
                             }
-                        }, TaskCreationOptions.LongRunning);
+                        }, TaskCreationOptions.LongRunning).Unwrap();
 
                     }
                     finally
@@ -254,8 +254,7 @@ namespace UniversalNetFrame451.IO
 
                 }
 
-                // This wait ends at the first await of the read loop (see the StartNew above), not
-                // necessarily after Disconnected has run.
+                // Waits for the read loop to end, so Disconnected has run by the time Close returns.
                 _readTask?.Wait();
                 _readTask = null;
                 _bOpen = false;

@@ -80,6 +80,26 @@ namespace UniversalNetFrame451.Tests
         }
 
         [Fact]
+        public void ClientOpensSendsAndClosesAgainAndAgain()
+        {
+            var serverApp = new Stage();
+            var server = StartServer(serverApp);
+            var clientApp = new Stage();
+            var client = NewClient(clientApp);
+            for (var round = 0; round < 20; round++)
+            {
+                Assert.True(client.Open("127.0.0.1", _port, out var connection), "open in round " + round);
+                Assert.True(clientApp.Send(Chunk("round " + round, connection)));
+                Assert.Equal("round " + round, Text(Take(serverApp.Received)));
+                Assert.True(client.Close());
+                Assert.True(clientApp.Disconnects.TryTake(out var closed), "no Disconnected before Close returned");
+                Assert.Same(connection, closed);
+            }
+
+            Assert.True(server.Close());
+        }
+
+        [Fact]
         public void ClientRefusesBadHostNoListenerSendBeforeOpenAndSecondInitiallize()
         {
             var app = new Stage();
