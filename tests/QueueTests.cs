@@ -8,11 +8,16 @@ namespace UniversalNetFrame451.Tests
 {
     public class QueueTests
     {
-        // Before Initialize, and with no neighbours, a stage takes nothing in either direction.
-        private static void AssertRefused(BaseFilter stage)
+        // Before Initialize, and with no neighbours, a stage takes nothing in either direction;
+        // Initialize succeeds once, and then each direction is checked.
+        private static void AssertQueueStage(BaseFilter stage, Func<bool> initialize, bool sendQueued, bool receiveQueued)
         {
             Assert.False(stage.Send(Chunk("x")));
             Assert.False(stage.Receive(Chunk("x")));
+            Assert.True(initialize());
+            Assert.False(initialize());
+            AssertDirection(stage, send: true, queued: sendQueued);
+            AssertDirection(stage, send: false, queued: receiveQueued);
         }
 
         // Puts the stage between two others and checks one direction: a queued one reaches the
@@ -47,33 +52,21 @@ namespace UniversalNetFrame451.Tests
         public void MessageQueueQueuesBothDirections()
         {
             var queue = new MessageQueue();
-            AssertRefused(queue);
-            Assert.True(queue.Initialize());
-            Assert.False(queue.Initialize());
-            AssertDirection(queue, send: true, queued: true);
-            AssertDirection(queue, send: false, queued: true);
+            AssertQueueStage(queue, queue.Initialize, sendQueued: true, receiveQueued: true);
         }
 
         [Fact]
         public void MessageReceiveQueueQueuesOnlyReceive()
         {
             var queue = new MessageReceiveQueue();
-            AssertRefused(queue);
-            Assert.True(queue.Initialize());
-            Assert.False(queue.Initialize());
-            AssertDirection(queue, send: true, queued: false);
-            AssertDirection(queue, send: false, queued: true);
+            AssertQueueStage(queue, queue.Initialize, sendQueued: false, receiveQueued: true);
         }
 
         [Fact]
         public void MessageSendQueueQueuesOnlySend()
         {
             var queue = new MessageSendQueue();
-            AssertRefused(queue);
-            Assert.True(queue.Initialize());
-            Assert.False(queue.Initialize());
-            AssertDirection(queue, send: true, queued: true);
-            AssertDirection(queue, send: false, queued: false);
+            AssertQueueStage(queue, queue.Initialize, sendQueued: true, receiveQueued: false);
         }
 
         [Fact]
