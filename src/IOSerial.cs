@@ -66,7 +66,7 @@ namespace UniversalNetFrame451.IO
                 return false;
             }
 
-            SerialPort serialPort;
+            SerialPort serialPort = null;
             SerialConnection serialPortConnection = null;
             try
             {
@@ -79,11 +79,12 @@ namespace UniversalNetFrame451.IO
             }
             catch
             {
+                serialPort?.Close();
                 return false;
             }
 
             // Attached only after Open succeeded, so a failed open leaves no handler on a port
-            // that is discarded.
+            // that is closed and discarded.
             serialPort.DataReceived += DataReceivedEvent;
             _SerialPortConnection = serialPortConnection;
             connection = _SerialPortConnection;
@@ -101,7 +102,7 @@ namespace UniversalNetFrame451.IO
             }
 
             // The buffer is sized from BytesToRead at this moment. Zero bytes gives an empty Data
-            // that is still passed on.
+            // that is still passed on; a failed read passes nothing on.
             var rawBuffer = new byte[_SerialPortConnection.SerialPort.BytesToRead];
             try
             {
@@ -109,7 +110,7 @@ namespace UniversalNetFrame451.IO
             }
             catch
             {
-
+                return;
             }
 
             var data = new Data(rawBuffer, _SerialPortConnection, now);

@@ -85,11 +85,13 @@ namespace UniversalNetFrame451.IO
                     var cts = new CancellationTokenSource();
                     try
                     {
-                        // Waits at most timeout ms for the connect. On expiry it returns false
-                        // while the pending connect is left running.
+                        // Waits at most timeout ms for the connect. On expiry the socket is closed,
+                        // which ends the pending connect, and Open returns false.
                         if (!_tcpClient.ConnectAsync(remoteIp, remotePort).Wait(timeout))
                         {
                             cts.Cancel();
+                            _tcpClient.Close();
+                            _tcpClient = null;
                             return false;
                         }
                         TcpConnection connection = null;
@@ -126,7 +128,8 @@ namespace UniversalNetFrame451.IO
                                 finally
                                 {
                                     // Set in finally so Open wakes up even if a Connected handler
-                                    // throws. In that case result stays false.
+                                    // throws. In that case result stays false, and Open closes the
+                                    // socket.
                                     allowOpenEvent.Set();
                                 }
 
@@ -210,6 +213,7 @@ namespace UniversalNetFrame451.IO
                 }
                 catch
                 {
+                    _tcpClient?.Close();
                     _tcpClient = null;
                     return false;
                 }
@@ -223,7 +227,9 @@ namespace UniversalNetFrame451.IO
                     return true;
                 }
 
+                _tcpClient.Close();
                 _tcpClient = null;
+                _bOpen = false;
                 return false;
             }
         }

@@ -148,9 +148,15 @@ namespace UniversalNetFrame451.IO
 
 
 
-                // Tracked so Close can drop every live client. _clients is also locked by Close.
+                // Tracked so Close can drop every live client. _clients is also locked by Close, so
+                // a client accepted while Close runs is either seen here or cleared by Close.
                 lock (_clients)
                 {
+                    if (_bExit)
+                    {
+                        tcpClient.Close();
+                        return;
+                    }
                     _clients.Add(tcpClient);
                 }
 
@@ -193,12 +199,16 @@ namespace UniversalNetFrame451.IO
                         }
                         catch
                         {
+                            lock (_clients)
+                            {
+                                _clients.Remove(tcpClient);
+                            }
                             break;
                         }
 
 
-                        // The remote closed normally. It is removed here; after a read exception
-                        // the entry stays until Close clears the set.
+                        // The remote closed normally. The client leaves the set here, as it does
+                        // after a read exception above.
                         if (count <= 0)
                         {
                             lock (_clients)
@@ -240,7 +250,11 @@ namespace UniversalNetFrame451.IO
             }
             catch
             {
-
+                // A failed accept, or a client lost before it was served, must not end accepting.
+                if (!_bExit)
+                {
+                    Task.Factory.StartNew(() => WaitForConnection(), TaskCreationOptions.LongRunning);
+                }
             }
         }
 

@@ -33,12 +33,12 @@ namespace UniversalNetFrame451.IO
         }
 
         /// <summary>
-        /// Calling Dispose before Initialize or twice dereferences a null queue.
+        /// Calling Dispose before Initialize or twice does nothing.
         /// </summary>
         void IDisposable.Dispose()
         {
-            _receiveQueue.Dispose();
-            _sendQueue.Dispose();
+            _receiveQueue?.Dispose();
+            _sendQueue?.Dispose();
             _receiveQueue = null;
             _sendQueue = null;
         }

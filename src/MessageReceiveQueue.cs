@@ -24,7 +24,7 @@ namespace UniversalNetFrame451.IO
 
         void IDisposable.Dispose()
         {
-            _receiveQueue.Dispose();
+            _receiveQueue?.Dispose();
             _receiveQueue = null;
         }
 

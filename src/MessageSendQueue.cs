@@ -22,7 +22,7 @@ namespace UniversalNetFrame451.IO
 
         void IDisposable.Dispose()
         {
-            _sendQueue.Dispose();
+            _sendQueue?.Dispose();
             _sendQueue = null;
         }
 

@@ -67,12 +67,35 @@ namespace UniversalNetFrame451.Tests
             Assert.Same(connection, Take(app.Disconnects));
         }
 
+        // How many of this process's file descriptors are open on the port; one that another test
+        // closes meanwhile is skipped.
+        private int PortHandles()
+        {
+            var count = 0;
+            foreach (var fd in Directory.GetFiles("/proc/self/fd"))
+            {
+                try
+                {
+                    count += File.ResolveLinkTarget(fd, false)?.FullName == _port ? 1 : 0;
+                }
+                catch (IOException)
+                {
+                }
+            }
+
+            return count;
+        }
+
         [Fact]
-        public void OpenRefusesUnknownPortBadSettingsNoInitializeAndSecondOpen()
+        public void OpenRefusesUnknownPortBadSettingsNoInitializeFailedConnectAndSecondOpen()
         {
             Assert.False(new IOSerial().Open(_port, 9600, Parity.None, 8, StopBits.One, out _));
 
-            using var serial = NewSerial(new Stage());
+            var app = new Stage { FailConnect = true };
+            using var serial = NewSerial(app);
+            Assert.False(Open(serial, out _));
+            Assert.Equal(0, PortHandles());
+            app.FailConnect = false;
             Assert.False(serial.Open("/dev/ttyNOSUCHPORT", 9600, Parity.None, 8, StopBits.One, out _));
             Assert.False(Open(serial, out _, baudRate: 0));
             Assert.False(Open(serial, out var connection, dataBits: 9));

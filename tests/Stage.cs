@@ -10,7 +10,8 @@ using Xunit;
 namespace UniversalNetFrame451.Tests
 {
     /// <summary>
-    /// An application stage that records what reaches it; with Echo set it sends each chunk back.
+    /// An application stage that records what reaches it; with Echo set it sends each chunk back,
+    /// and with FailConnect set its Connected throws.
     /// </summary>
     class Stage : BaseFilter
     {
@@ -20,8 +21,16 @@ namespace UniversalNetFrame451.Tests
         public readonly BlockingCollection<Data> Sent = new BlockingCollection<Data>();
         public readonly BlockingCollection<int> Threads = new BlockingCollection<int>();
         public bool Echo;
+        public bool FailConnect;
 
-        public override void Connected(Connection connection) => Connects.Add(connection);
+        public override void Connected(Connection connection)
+        {
+            Connects.Add(connection);
+            if (FailConnect)
+            {
+                throw new InvalidOperationException("refused by the application");
+            }
+        }
 
         public override void Disconnected(Connection connection) => Disconnects.Add(connection);
 

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
 using UniversalNetFrame451.IO;
 using Xunit;
 using static UniversalNetFrame451.Tests.Stage;
@@ -80,12 +82,16 @@ namespace UniversalNetFrame451.Tests
         }
 
         [Fact]
-        public void ClientOpensSendsAndClosesAgainAndAgain()
+        public void ClientOpensAgainAfterAFailedOpenAndAfterEachClose()
         {
             var serverApp = new Stage();
             var server = StartServer(serverApp);
-            var clientApp = new Stage();
+            var clientApp = new Stage { FailConnect = true };
             var client = NewClient(clientApp);
+            // A Connected handler that throws fails the Open, and the socket is closed.
+            Assert.False(client.Open("127.0.0.1", _port, out _));
+            Take(serverApp.Disconnects);
+            clientApp.FailConnect = false;
             for (var round = 0; round < 20; round++)
             {
                 Assert.True(client.Open("127.0.0.1", _port, out var connection), "open in round " + round);
@@ -100,7 +106,7 @@ namespace UniversalNetFrame451.Tests
         }
 
         [Fact]
-        public void ClientRefusesBadHostNoListenerSendBeforeOpenAndSecondInitiallize()
+        public void ClientRefusesBadHostNoListenerTimeoutSendBeforeOpenAndSecondInitiallize()
         {
             var app = new Stage();
             var client = NewClient(app);
@@ -111,6 +117,27 @@ namespace UniversalNetFrame451.Tests
             Assert.False(client.Open("127.0.0.1", _port, out var connection));
             Assert.Null(connection);
             Assert.Empty(app.Connects);
+
+            // A listener that accepts nothing and whose backlog is full lets a connect time out;
+            // the client's socket is then closed, so no connection reaches the listener later.
+            using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listener.Bind(new IPEndPoint(IPAddress.Loopback, _port));
+            listener.Listen(1);
+            var waiting = new List<Socket>();
+            while (waiting.Count == 0 || waiting[^1].Connected)
+            {
+                waiting.Add(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp));
+                waiting[^1].ConnectAsync(IPAddress.Loopback, _port).Wait(200);
+            }
+
+            waiting[^1].Dispose();
+            Assert.False(client.Open("127.0.0.1", _port, out _, timeout: 200));
+            for (var i = 1; i < waiting.Count; i++)
+            {
+                listener.Accept().Dispose();
+            }
+
+            Assert.False(listener.Poll(3000000, SelectMode.SelectRead), "the timed-out connect went on");
         }
 
         [Fact]
