@@ -1,6 +1,5 @@
 using System;
 using System.IO.Ports;
-using System.Linq;
 
 namespace UniversalNetFrame451.IO
 {
@@ -179,7 +178,7 @@ namespace UniversalNetFrame451.IO
 
             try
             {
-                _SerialPortConnection.SerialPort.BaseStream.Write(data.RawData.ToArray(), 0, data.RawData.Length);
+                _SerialPortConnection.SerialPort.BaseStream.Write(data.RawData, 0, data.RawData.Length);
                 _SerialPortConnection.SerialPort.BaseStream.Flush();
             }
             catch

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -294,7 +293,7 @@ namespace UniversalNetFrame451.IO
             try
             {
                 var networkStream = _tcpClient.GetStream();
-                networkStream.Write(data.RawData.ToArray(), 0, data.RawData.Length);
+                networkStream.Write(data.RawData, 0, data.RawData.Length);
                 networkStream.Flush();
                 // The data's timestamp is overwritten with the time the write finished.
                 data.DateTime = DateTime.Now;

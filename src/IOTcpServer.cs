@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -297,7 +296,7 @@ namespace UniversalNetFrame451.IO
                 }
 
                 var networkStream = connection.TcpClient.GetStream();
-                networkStream.Write(data.RawData.ToArray(), 0, data.RawData.Length);
+                networkStream.Write(data.RawData, 0, data.RawData.Length);
                 networkStream.Flush();
                 data.DateTime = DateTime.Now;
             }
