@@ -143,11 +143,6 @@ namespace UniversalNetFrame451.IO
                 return false;
             }
 
-            if (_SerialPortConnection == null)
-            {
-                return false;
-            }
-
             if (!_SerialPortConnection.SerialPort.IsOpen)
             {
                 return false;
@@ -171,7 +166,7 @@ namespace UniversalNetFrame451.IO
 
             // Reference comparison: only data tagged with this instance's own connection object is
             // written.
-            if ((object)data.Connection != _SerialPortConnection)
+            if (data.Connection != _SerialPortConnection)
             {
                 return false;
             }
