@@ -79,8 +79,7 @@ namespace UniversalNetFrame451.IO
                 var tsc = new TaskCompletionSource<bool>();
                 Task.Factory.StartNew(() => WaitForConnection(tsc), TaskCreationOptions.LongRunning);
 
-                var flag = tsc.Task.Result;
-                if (!flag)
+                if (!tsc.Task.Result)
                 {
                     return false;
                 }
